@@ -50,7 +50,7 @@ namespace SelsaLin
                     {
                         // A face without a stream shows a vacant image sized to that face's pixel
                         // count instead of live video.
-                        _ = _usrCtl.VacantToImextk(info.widths[scfg.index] * info.heights[scfg.index], scfg.face, doSend: false);
+                        _usrCtl.VacantToImextk(info.widths[scfg.index] * info.heights[scfg.index], scfg.face);
                     }
                     else
                     {
@@ -189,7 +189,7 @@ namespace SelsaLin
                     else
                     {
                         CameraInfo info = _usrCtl.ViewItemManager.GetCamera().GetCameraInfo();
-                        _ = _usrCtl.VacantToImextk(info.widths[scfg.index] * info.heights[scfg.index], scfg.face, doSend: false);
+                        _usrCtl.VacantToImextk(info.widths[scfg.index] * info.heights[scfg.index], scfg.face);
                     }
                 }
                 if ((scfg.status & StatusFlags.DatabaseFail) != 0)
@@ -370,7 +370,7 @@ namespace SelsaLin
                         // Once a bitmap has arrived, connection loss and content exceptions on
                         // this stream are reported as errors.
                         scfg.HasSeenActivity = true;
-                        _ = _usrCtl.YUVToImextk(bmpContent, scfg.face);
+                        _usrCtl.YUVToImextk(bmpContent, scfg.face);
                         bmpContent.Dispose();
                         scfg.error.Clear();
                         // Returning here skips the error display below, because this face's error

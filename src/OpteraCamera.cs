@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using VideoOS.Platform;
 
-using ImExTkDotNet.VideoStream;
+using static ImExTkDotNet.VideoStream;
 
 namespace SelsaLin
 {

@@ -415,7 +415,7 @@ namespace SelsaLin
         private void BFT_ShowVacantFace(PlaybackStreamConfig scfg)
         {
             CameraInfo info = _usrCtl.ViewItemManager.GetCamera().GetCameraInfo();
-            _ = _usrCtl.VacantToImextk(info.widths[scfg.index] * info.heights[scfg.index], scfg.face, doSend: false);
+            _usrCtl.VacantToImextk(info.widths[scfg.index] * info.heights[scfg.index], scfg.face);
         }
 
         private void BFT_ShowNextFrame(int timelineIdx, DateTime requestedTime, Command cmd) // typical thread context
@@ -513,7 +513,7 @@ namespace SelsaLin
                 }
 
                 scfg.error.Clear();
-                _ = _usrCtl.YUVToImextk(mdata, scfg.face, doSend: !scfg.hasValidImage, wait: false);
+                _usrCtl.YUVToImextk(mdata, scfg.face, grayedOut: !scfg.hasValidImage);
                 // The frame time is kept before disposal because BFT_DealWithFrameTime reports it
                 // to the header and, for timeline steps, to other views.
                 scfg.thisFrameTime = mdata.DateTime;

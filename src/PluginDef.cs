@@ -143,7 +143,7 @@ namespace SelsaLin
                 {
                     // This uses the same one-time fill as ViewItemPlugins. Without OpenGL support
                     // the list stays empty.
-                    _vitbp.Add(new RecordToolbarPlugin());
+                    _vitbp.Add(new RecordToolbarPlugin(this));
                 }
                 return _vitbp;
             }

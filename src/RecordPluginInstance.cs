@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Timers;
 using VideoOS.Platform;
 using VideoOS.Platform.Client;
-using VideoOS.Platform.CustomizableHeader;
 using VideoOS.Platform.Messaging;
 
 namespace SelsaLin
@@ -10,13 +9,15 @@ namespace SelsaLin
     public class RecordPluginInstance : VideoOS.Platform.Client.ViewItemToolbarPluginInstance
     {
         readonly Image _icon;
+        readonly PluginDef _pluginDef;
         VideoOS.Platform.Item _viewItemInstance, _window;
         int _numRecordsPended = 0;
         System.Timers.Timer _timer;
 
-        public RecordPluginInstance()
+        public RecordPluginInstance(PluginDef pluginDef)
         {
             _icon = Properties.Resources.camIcon15x12;
+            _pluginDef = pluginDef;
         }
 
         public override void Init(VideoOS.Platform.Item viewItemInstance, VideoOS.Platform.Item window)
@@ -36,19 +37,48 @@ namespace SelsaLin
         }
 
         /// <summary>
-        /// Each elapse uses up one pending request and rearms the timer while any remain. Three
+        /// Each elapse uses up one pending request, recording the tile's cameras for 5 minutes, and
+        /// rearms the timer while any remain. Three
         /// quick clicks give elapses at 20, 40 and 60 s, then stop. Clamping at zero keeps the zero
         /// test in Activate working.
         /// </summary>
         private void OnTimerElapsed(object source, ElapsedEventArgs e)
         {
             _numRecordsPended--;
+            RecordTileCameras();
             if (0 >= _numRecordsPended)
             {
                 _numRecordsPended = 0;
                 return;
             }
             _timer.Start();
+        }
+
+        /// <summary>
+        /// Sends the start-recording command, for 5 minutes, to every camera stream of the tile
+        /// whose id the view item instance given to Init carries.
+        /// </summary>
+        private void RecordTileCameras()
+        {
+            _viewItemInstance.Properties.TryGetValue(ViewItemMgr.GetGuidPropKey(), out string tileId);
+            foreach (ViewItemPlugin plugin in _pluginDef.ViewItemPlugins)
+            {
+                foreach (ViewItemMgr vim in plugin.GetVims())
+                {
+                    if (tileId == null || vim.GetProperty(ViewItemMgr.GetGuidPropKey()) != tileId)
+                    {
+                        continue;
+                    }
+                    foreach (var face in vim.GetCamera().GetCameraInfo().faces)
+                    {
+                        Item stream = vim.GetCamera().GetStream(face);
+                        if (stream != null)
+                        {
+                            EnvironmentManager.Instance.SendMessage(new Message(MessageId.Control.StartRecordingCommand, System.TimeSpan.FromMinutes(5)), stream.FQID);
+                        }
+                    }
+                }
+            }
         }
 
         public override void Activate()

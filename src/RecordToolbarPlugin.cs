@@ -17,8 +17,11 @@ namespace SelsaLin
         /// </summary>
         private static readonly System.Guid s_pluginId = new System.Guid("D8E5A32B-15F5-4ED8-B4EE-A9B979AB3F3F");
 
-        public RecordToolbarPlugin()
+        private readonly PluginDef _pluginDef;
+
+        public RecordToolbarPlugin(PluginDef pluginDef)
         {
+            _pluginDef = pluginDef;
         }
 
         public override System.Guid Id
@@ -80,7 +83,7 @@ namespace SelsaLin
         {
             // A new instance is returned on each call, so every view item keeps its own pending
             // count and timer.
-            return new RecordPluginInstance();
+            return new RecordPluginInstance(_pluginDef);
         }
     }
 }

@@ -79,7 +79,7 @@ namespace SelsaLin
             // 500 ms. A double click can then stop the timer before the single-click action fires.
             // AutoReset is false, so each Start fires at most once.
             _clickTimer.Interval = SystemInformation.DoubleClickTime * 1.1;
-            _clickTimer.Enabled = true;
+            _clickTimer.Enabled = false;
             _clickTimer.Elapsed += OnTimedMouseClick;
         }
 
@@ -130,7 +130,7 @@ namespace SelsaLin
 
                 if (zoomIncrement > 0)
                 {
-                    CenterOnMouse();
+                    CenterOnMouse(e.Location);
                 }
 
                 // Get the current zoom
@@ -246,8 +246,15 @@ namespace SelsaLin
             }
         }
 
-        private void CenterOnMouse()
+        /// <summary>
+        /// Turns the immersive view toward the point of it under the mouse.
+        /// </summary>
+        private void CenterOnMouse(Point pt)
         {
+            if (ViewGenerator.view_to_spherical(_imextkViewImmersive, pt.X, pt.Y, out var pan, out var tilt) == Result.OK)
+            {
+                RotateTo(pan, tilt, true);
+            }
         }
 
         /// <summary>
@@ -432,13 +439,14 @@ namespace SelsaLin
 
         /// <summary>
         /// Timers.Timer raises Elapsed on a pool thread, so the handler re-posts itself to the UI
-        /// dispatcher captured at construction. BeginInvoke does not wait.
+        /// thread through the control (Mono's Dispatcher.BeginInvoke is not implemented).
+        /// BeginInvoke does not wait.
         /// </summary>
         private void OnTimedMouseClick(object source, ElapsedEventArgs e)
         {
             if (!_mainDispatcher.CheckAccess())
             {
-                _mainDispatcher.BeginInvoke(new Action(() =>
+                BeginInvoke(new Action(() =>
                 {
                     OnTimedMouseClick(source, e);
                 }));
@@ -889,6 +897,8 @@ namespace SelsaLin
             _immPnl.MouseMove += OnMouseMoveImmersive;
             _immPnl.MouseUp += OnMouseUpImmersive;
             _immPnl.MouseWheel += OnMouseWheel;
+            _immPnl.MouseEnter += OnMouseEnterImmersive;
+            _immPnl.MouseLeave += OnMouseLeaveImmersive;
             _immPnl.DragEnter += UserCtrl_DragEnter;
             _immPnl.DragDrop += UserCtrl_DragDrop;
             _viewItemManager.PropertyChanged += OnVimChanged;

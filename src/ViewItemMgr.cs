@@ -7,12 +7,8 @@ using System.Windows.Forms;
 using VideoOS.Platform;
 using VideoOS.Platform.Client;
 using VideoOS.Platform.Messaging;
-using VideoOS.Platform.Login;
 
-using ErrorHandling;
-
-using ImExTkDotNet.VideoStream;
-using ImExTkDotNet.Log;
+using static ImExTkDotNet.VideoStream;
 
 
 
