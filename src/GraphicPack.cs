@@ -50,9 +50,16 @@ namespace SelsaLin
             return _context;
         }
 
+        /// <summary>
+        /// Makes the context current on the window; a released pack makes nothing current.
+        /// </summary>
         public void Use()
         {
-            if (_context == IntPtr.Zero || !glXMakeCurrent(s_display, _window, _context))
+            if (_context == IntPtr.Zero)
+            {
+                glXMakeCurrent(s_display, IntPtr.Zero, IntPtr.Zero);
+            }
+            else if (!glXMakeCurrent(s_display, _window, _context))
             {
                 throw new InvalidOperationException("glXMakeCurrent failed");
             }
