@@ -255,7 +255,7 @@ namespace SelsaLin.Example
             manager.ExportStarting();
             Directory.CreateDirectory(destination);
             string pluginFolder = Path.GetDirectoryName(typeof(PluginDef).Assembly.Location);
-            var files = typeof(PluginDef).Assembly.GetReferencedAssemblies().Select(a => a.Name + ".dll")
+            var files = typeof(PluginDef).Assembly.GetReferencedAssemblies().Where(a => !a.Name.StartsWith("VideoOS.")).Select(a => a.Name + ".dll")
                 .Concat(new[] { "SelsaLin.dll", "SelsaLin.dll.config" })
                 .Where(f => File.Exists(Path.Combine(pluginFolder, f))).ToList();
             files.ForEach(f => File.Copy(Path.Combine(pluginFolder, f), Path.Combine(destination, f), true));

@@ -11,28 +11,17 @@ namespace SelsaLin
     /// </summary>
     public class DisplayPanel : Panel
     {
-        private readonly RenderSurface _dynamic;
+        private readonly Control _dynamic;
         private readonly Label _text;
         private readonly PictureBox _image;
         private float _imageShare = 1f;
         private int _imageMaxSize = int.MaxValue;
 
-        /// <summary>
-        /// A control that paints nothing itself, so what the renderer draws stays.
-        /// </summary>
-        private class RenderSurface : Control
-        {
-            public RenderSurface()
-            {
-                SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.Opaque | ControlStyles.Selectable, true);
-            }
-        }
-
         public DisplayPanel()
         {
             BackColor = Color.Black;
             SetStyle(ControlStyles.Selectable, true);
-            _dynamic = new RenderSurface { Dock = DockStyle.Fill, AllowDrop = true };
+            _dynamic = new Control { Dock = DockStyle.Fill, AllowDrop = true };
             _text = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Visible = false, AllowDrop = true };
             _image = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, Visible = false, AllowDrop = true };
             Controls.Add(_dynamic);

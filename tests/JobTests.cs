@@ -164,6 +164,9 @@ namespace SelsaLin.Tests
                 tile.Drop("Hall 20");
                 tile.Ctrl.Selected = true;
                 tile.SetMode(Mode.ClientPlayback);
+                // As a user would, wait for the tile's first frame before pressing a button.
+                Assert.True(Ui.WaitFor(() => tile.HeaderStatus != ""));
+                Thread.Sleep(300);
                 foreach (string command in new[] { "NextSequence", "Previous" })
                 {
                     int before = gotos.Count;
