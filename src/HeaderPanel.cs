@@ -18,7 +18,7 @@ namespace SelsaLin
         {
             _header = header;
             _name = new Label { Name = "name", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.White };
-            _status = new Label { Name = "status", Dock = DockStyle.Right, Width = 180, TextAlign = ContentAlignment.MiddleRight, ForeColor = Color.White };
+            _status = new Label { Name = "status", Dock = DockStyle.Right, AutoSize = true, TextAlign = ContentAlignment.MiddleRight, ForeColor = Color.White };
             foreach (Label label in new[] { _name, _status })
             {
                 label.MouseClick += click;

@@ -38,9 +38,8 @@ namespace SelsaLin
 
         /// <summary>
         /// Each elapse uses up one pending request, recording the tile's cameras for 5 minutes, and
-        /// rearms the timer while any remain. Three
-        /// quick clicks give elapses at 20, 40 and 60 s, then stop. Clamping at zero keeps the zero
-        /// test in Activate working.
+        /// rearms the timer while any remain. Three quick clicks give elapses at 20, 40 and 60 s,
+        /// then stop. Clamping at zero keeps the zero test in Activate working.
         /// </summary>
         private void OnTimerElapsed(object source, ElapsedEventArgs e)
         {

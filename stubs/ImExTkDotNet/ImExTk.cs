@@ -198,12 +198,13 @@ namespace ImExTkDotNet
         public static Result get_ptz_limit_options(int id, out PtzLimitMode mode, out bool autoZoomInWithPanTilt,
             out bool autoZoomOutWithPanTilt, out bool autoPanTiltWithZoomOut)
         {
-            var view = Find(id) ?? new View();
-            mode = view.mode;
-            autoZoomInWithPanTilt = view.zoomInWithPanTilt;
-            autoZoomOutWithPanTilt = view.zoomOutWithPanTilt;
-            autoPanTiltWithZoomOut = view.panTiltWithZoomOut;
-            return Find(id) == null ? Result.ERROR_INVALID_ID : Result.OK;
+            var view = Find(id);
+            var options = view ?? new View();
+            mode = options.mode;
+            autoZoomInWithPanTilt = options.zoomInWithPanTilt;
+            autoZoomOutWithPanTilt = options.zoomOutWithPanTilt;
+            autoPanTiltWithZoomOut = options.panTiltWithZoomOut;
+            return view == null ? Result.ERROR_INVALID_ID : Result.OK;
         }
 
         public static Result set_ptz_limit_options(int id, PtzLimitMode mode, bool autoZoomInWithPanTilt,
