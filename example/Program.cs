@@ -46,20 +46,21 @@ namespace SelsaLin.Example
         {
             Text = "SelsaLin host example";
             Size = new Size(1200, 800);
-            Log("cameras on the server: " + Cameras().Count);
+            List<Item> cameraItems = Configuration.Instance.GetItems().SelectMany(folder => folder.GetChildren()).ToList();
+            Log("cameras on the server: " + cameraItems.Count);
             _pluginDef.Init();
             _pluginDef.ViewItemPlugins.ForEach(p => p.Init());
             _pluginDef.ViewItemToolbarPlugins.ForEach(p => p.Init());
             Log("view item types offered: " + string.Join(", ", _pluginDef.ViewItemPlugins.Select(p => p.Name)));
 
             var cameras = new ListBox { Dock = DockStyle.Left, Width = 140 };
-            cameras.Items.AddRange(Cameras().Select(c => c.Name).ToArray());
+            cameras.Items.AddRange(cameraItems.Select(c => c.Name).ToArray());
             cameras.MouseDown += (s, e) =>
             {
                 int index = cameras.IndexFromPoint(e.Location);
                 if (index >= 0)
                 {
-                    cameras.DoDragDrop(new List<Guid> { Cameras()[index].FQID.ObjectId }, DragDropEffects.Copy);
+                    cameras.DoDragDrop(new List<Guid> { cameraItems[index].FQID.ObjectId }, DragDropEffects.Copy);
                 }
             };
 
@@ -109,11 +110,6 @@ namespace SelsaLin.Example
                 SetTime(_time);
             };
             FormClosing += (s, e) => CloseAll();
-        }
-
-        private static List<Item> Cameras()
-        {
-            return Configuration.Instance.GetItems().SelectMany(folder => folder.GetChildren()).ToList();
         }
 
         private static object Log(string text)

@@ -151,12 +151,13 @@ namespace VideoOS.Platform.Data
         {
             sequence = frame = 0;
             distance = TimeSpan.MaxValue;
+            DateTime utc = time.ToUniversalTime();
             for (int i = 0; i < Sequences.Count; i++)
             {
                 var (start, frames) = Sequences[i];
-                long k = (long)Math.Round((time.ToUniversalTime() - start).Ticks / (double)Camera.FrameStep.Ticks);
+                long k = (long)Math.Round((utc - start).Ticks / (double)Camera.FrameStep.Ticks);
                 int clamped = (int)Math.Max(0, Math.Min(frames - 1, k));
-                TimeSpan d = (start + TimeSpan.FromTicks(Camera.FrameStep.Ticks * clamped)) - time.ToUniversalTime();
+                TimeSpan d = FrameTime(i, clamped) - utc;
                 if (d.Duration() < distance)
                 {
                     distance = d.Duration();
@@ -171,8 +172,12 @@ namespace VideoOS.Platform.Data
             if (sequence < 0 || sequence >= Sequences.Count) return null;
             _sequence = sequence;
             _frame = frame;
-            DateTime time = Sequences[sequence].start + TimeSpan.FromTicks(Camera.FrameStep.Ticks * frame);
-            return new BitmapData(_width, _height, time, _camera.Seed);
+            return new BitmapData(_width, _height, FrameTime(sequence, frame), _camera.Seed);
+        }
+
+        private DateTime FrameTime(int sequence, int frame)
+        {
+            return Sequences[sequence].start + TimeSpan.FromTicks(Camera.FrameStep.Ticks * frame);
         }
 
         private System.Collections.Generic.List<(DateTime start, int frames)> Sequences
