@@ -195,6 +195,7 @@ namespace SelsaLin.Example
             _window.Mode = mode;
             _playDirection = 0;
             EnvironmentManager.Instance.SendMessage(new Message(MessageId.System.ModeChangedIndication, mode));
+            if (mode == Mode.ClientPlayback) SetTime(_time);
         }
 
         private void Playback(string command)

@@ -188,16 +188,13 @@ public class ViewItemMgr : ViewItemManager
       }
 
    /// <summary>
-   /// Null fails the type test, so an empty face leaves any earlier stored value in place. The key
-   /// is the prefix plus the face name, e.g. "OpteraStream_" followed by that name.
+   /// Null fails the type test, so an empty face is stored as an empty value, which reads back as
+   /// no stream. The key is the prefix plus the face name, e.g. "OpteraStream_" followed by that name.
    /// </summary>
    public void SetStreamProperty(CUBEFACE face, VideoOS.Platform.Item Stream)
       {
-      if (!(Stream is VideoOS.Platform.Item))
-         return;
-
       string key = PropertyOpteraStreamFqid + face.ToString();
-      string val = Stream.FQID.ToXmlNode().OuterXml;
+      string val = Stream is VideoOS.Platform.Item ? Stream.FQID.ToXmlNode().OuterXml : "";
       SetProperty(key, val);
       }
 

@@ -99,6 +99,8 @@ namespace SelsaLin.Tests
             using (Tile tile = Tile.Create("360"))
             {
                 tile.Drop("Hall 20");
+                // A later set with a missing camera leaves a face empty, which must not keep Hall's.
+                tile.Drop("Garage 30");
                 saved = new Dictionary<string, string>(tile.Vim.Properties);
                 original = tile.Vim.GetCamera();
             }
@@ -114,7 +116,8 @@ namespace SelsaLin.Tests
             OpteraCamera camera = restored.GetCamera();
             Assert.Equal(CameraType.CAMTYPE360, camera.GetCameraInfo().camType);
             Assert.Equal(original.GetCameraNameRoot(), camera.GetCameraNameRoot());
-            Assert.All(camera.GetCameraInfo().faces, f => Assert.Equal(original.GetStream(f).Name, camera.GetStream(f).Name));
+            Assert.All(camera.GetCameraInfo().faces, f => Assert.Equal(original.GetStream(f)?.Name, camera.GetStream(f)?.Name));
+            Assert.Null(camera.GetStream(CUBEFACE.FACE_RIGHT));
             Assert.Equal(CUBEFACE.FACE_FRONT, restored.GetTimelineFace());
             Assert.Equal(saved[ViewItemMgr.GetGuidPropKey()], restored.GetProperty(ViewItemMgr.GetGuidPropKey()));
         }
