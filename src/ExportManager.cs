@@ -9,12 +9,9 @@ namespace SelsaLin
     /// </summary>
     public class ExportManager : VideoOS.Platform.Client.ExportManager
     {
-        private readonly PluginDef _pluginDef;
-
         public ExportManager(ExportParameters exportParameters, PluginDef pluginDef)
             : base(exportParameters)
         {
-            _pluginDef = pluginDef;
         }
 
         public override void ExportStarting()

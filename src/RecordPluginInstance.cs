@@ -68,9 +68,10 @@ namespace SelsaLin
                     {
                         continue;
                     }
-                    foreach (var face in vim.GetCamera().GetCameraInfo().faces)
+                    OpteraCamera camera = vim.GetCamera();
+                    foreach (var face in camera.GetCameraInfo().faces)
                     {
-                        Item stream = vim.GetCamera().GetStream(face);
+                        Item stream = camera.GetStream(face);
                         if (stream != null)
                         {
                             EnvironmentManager.Instance.SendMessage(new Message(MessageId.Control.StartRecordingCommand, System.TimeSpan.FromMinutes(5)), stream.FQID);

@@ -104,8 +104,7 @@ namespace VideoOS.Platform.Data
 
         public void Init(int width, int height, BitmapFormat format)
         {
-            _camera = VideoServer.Find(_item.FQID.ObjectId)
-                ?? throw new CommunicationMIPException("No camera " + _item.Name + " on the server");
+            _camera = VideoServer.Open(_item);
             _width = width;
             _height = height;
         }
@@ -260,8 +259,7 @@ namespace VideoOS.Platform.Live
 
         public void Init()
         {
-            _camera = VideoServer.Find(_item.FQID.ObjectId)
-                ?? throw new CommunicationMIPException("No camera " + _item.Name + " on the server");
+            _camera = VideoServer.Open(_item);
         }
 
         public bool LiveModeStart

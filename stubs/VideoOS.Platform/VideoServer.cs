@@ -112,6 +112,14 @@ namespace VideoOS.Platform
         }
 
         /// <summary>
+        /// The item's camera, for a source to read; the server refuses an item it does not hold.
+        /// </summary>
+        public static Camera Open(Item item)
+        {
+            return Find(item.FQID.ObjectId) ?? throw new CommunicationMIPException("No camera " + item.Name + " on the server");
+        }
+
+        /// <summary>
         /// The start-recording command: its destination is the camera, its data the span.
         /// </summary>
         private static object OnStartRecording(Message message, FQID destination, FQID sender)
