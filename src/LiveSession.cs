@@ -154,6 +154,17 @@ namespace SelsaLin
 
         private void BitmapLiveSourceStatusEvent(EventArgs e, VideoStream.CUBEFACE face) // on live status change
         {
+            // Run on the tile's thread, so that each overall status sees every face's status stored
+            // before it, and the last one shown is the latest.
+            if (_usrCtl.InvokeRequired)
+            {
+                _usrCtl.Invoke(new MethodInvoker(
+                    delegate { BitmapLiveSourceStatusEvent(e, face); })
+                );
+
+                return;
+            }
+
             // Streams are indexed in the same order as the camera's face list. A face missing from
             // that list is ignored.
             int idx = _usrCtl.ViewItemManager.GetCamera().GetCameraInfo().faces.FindIndex(x => face == x);
