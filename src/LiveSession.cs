@@ -331,8 +331,13 @@ namespace SelsaLin
                         finally
                         {
                             // The mark is cleared only after the render has run, so frames that
-                            // arrive during it cannot queue the same session a second time.
+                            // arrive during it cannot queue the same session a second time. A render
+                            // draws one frame, so a session with frames still waiting queues again.
                             _ = s_items.TryRemove(item, out _);
+                            if (!item._cfg.GetStopLive() && item._cfg.Streams.Exists(x => x.HasContent()))
+                            {
+                                item.ScheduleRender();
+                            }
                         }
                     }
                 }

@@ -109,8 +109,8 @@ namespace SelsaLin
                 throw new ArgumentException ("cameraFace '" + camFace.ToString() + "' not present on this Camera.");
             }
             if (camStream != null) {
-                foreach (Item aStream in _streams.Values) {
-                    if (aStream != null && aStream.Name == camStream.Name) {
+                foreach (KeyValuePair<CUBEFACE,Item> aPair in _streams) {
+                    if (aPair.Key != camFace && aPair.Value != null && aPair.Value.Name == camStream.Name) {
                         camStream = null;
                         break;
                     }

@@ -93,6 +93,14 @@ namespace SelsaLin
         }
 
         /// <summary>
+        /// True while a content waits for DequeueContent.
+        /// </summary>
+        public bool HasContent()
+        {
+            return _evtArgs.Get() != null;
+        }
+
+        /// <summary>
         /// Handlers are removed before live mode is stopped and the source is closed, so Close
         /// raises nothing into them. Clearing bitmapLiveSource makes a second Release do nothing.
         /// </summary>
@@ -147,6 +155,11 @@ namespace SelsaLin
 
         public override void Release()
         {
+            if (null != bitmapVideoSource)
+            {
+                bitmapVideoSource.Close();
+                bitmapVideoSource = null;
+            }
         }
 
     }

@@ -498,8 +498,9 @@ namespace SelsaLin
                 }
                 catch (Exception)
                 {
-                    // The source is dropped so that the next pass re-creates it.
+                    // The source is closed and dropped so that the next pass re-creates it.
                     scfg.error.Set(StreamError.ErrConnectionLostToServer, null);
+                    scfg.bitmapVideoSource?.Close();
                     scfg.bitmapVideoSource = null;
                     scfg.hasValidImage = false;
                     mdata = null;

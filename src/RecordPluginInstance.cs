@@ -43,7 +43,7 @@ namespace SelsaLin
         /// </summary>
         private void OnTimerElapsed(object source, ElapsedEventArgs e)
         {
-            _numRecordsPended--;
+            System.Threading.Interlocked.Decrement(ref _numRecordsPended);
             RecordTileCameras();
             if (0 >= _numRecordsPended)
             {
@@ -89,7 +89,7 @@ namespace SelsaLin
             {
                 _timer.Start();
             }
-            _numRecordsPended++;
+            System.Threading.Interlocked.Increment(ref _numRecordsPended);
         }
 
         public override void Close()

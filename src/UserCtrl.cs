@@ -479,8 +479,6 @@ namespace SelsaLin
 
         private void VideoTeardown()
         {
-            CleanupImextk();
-
             if (_graphOverall != null)
             {
                 _graphOverall.Use();
@@ -489,6 +487,8 @@ namespace SelsaLin
                     _imextkBuffer.GlReleaseAllBuffers();
                 }
             }
+
+            CleanupImextk();
         }
 
         /// <summary>
@@ -1034,6 +1034,7 @@ namespace SelsaLin
             CloseSessions();
             _previewer.Shutdown();
             RemoveApplicationEventListeners();
+            _viewItemManager.PropertyChanged -= OnVimChanged;
             VideoTeardown();
             MouseTeardown();
         }

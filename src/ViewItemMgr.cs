@@ -143,7 +143,7 @@ public class ViewItemMgr : ViewItemManager
       // is nothing to restore.
       OpteraCamera cam = OpteraCamera.CameraFactory( GetProperty(PropertyOpteraCamClass) );
       if (cam != null)
-         _camera = cam;
+         SetCamera(cam);
       if (_camera == null)
          return;
 

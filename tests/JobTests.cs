@@ -120,6 +120,13 @@ namespace SelsaLin.Tests
             Assert.Null(camera.GetStream(CUBEFACE.FACE_RIGHT));
             Assert.Equal(CUBEFACE.FACE_FRONT, restored.GetTimelineFace());
             Assert.Equal(saved[ViewItemMgr.GetGuidPropKey()], restored.GetProperty(ViewItemMgr.GetGuidPropKey()));
+
+            // A set dropped on a restored tile, even one with no following cameras, shows on it.
+            using (Tile tile = Tile.Create("360", saved))
+            {
+                tile.Drop("Dock 1");
+                Assert.Equal(tile.Vim.GetCamera().GetDisplayName(), tile.HeaderName);
+            }
         }
 
         [Fact]
@@ -137,6 +144,12 @@ namespace SelsaLin.Tests
                     Assert.True(Ui.WaitFor(() => tile.FaceLuma(face) == expected), face + " shows luma " + tile.FaceLuma(face));
                 }
                 Assert.True(Ui.WaitFor(() => tile.HeaderStatus == "Motion"), tile.HeaderStatus);
+
+                // Frames that several faces deliver while a render waits are all drawn, even when
+                // no further frame comes.
+                var streams = ((LiveSessionConfig)Ui.Field(Ui.Field(tile.Ctrl, "_liveSession"), "_cfg")).Streams;
+                Ui.Run(() => { Thread.Sleep(600); streams.FindAll(s => s.bitmapLiveSource != null).ForEach(s => s.bitmapLiveSource.LiveModeStart = false); });
+                Assert.True(Ui.WaitFor(() => streams.TrueForAll(s => ((Locked<EventArgs>)Ui.Field(s, "_evtArgs")).Get() == null)));
             }
         }
 
@@ -155,6 +168,7 @@ namespace SelsaLin.Tests
         public void PlaybackShowsEveryFaceAtTheTimelineFramesTime()
         {
             var gotos = new List<DateTime>();
+            List<BitmapVideoSource> sources;
             // The host's part: a Goto sets its clock, which it then announces.
             object host = Listen(MessageId.SmartClient.PlaybackCommand, (m, d) =>
             {
@@ -187,7 +201,10 @@ namespace SelsaLin.Tests
                     Assert.Equal(close ? luma : 100 + luma / 4, tile.FaceLuma(face));
                 }
                 Assert.Equal(Recorded(camera.GetStream(tile.Vim.GetTimelineFace()), time).time, time);
+                sources = ((PlaybackSessionConfig)Ui.Field(Ui.Field(tile.Ctrl, "_playbackSession"), "_cfg")).Streams.Select(s => s.bitmapVideoSource).ToList();
             }
+            // Closing the tile closes every source that its playback opened.
+            Assert.All(sources, s => Assert.Null(Ui.Field(s, "_camera")));
             EnvironmentManager.Instance.UnRegisterReceiver(host);
         }
 

@@ -79,6 +79,9 @@ namespace SelsaLin.Tests
             lowRes.SetStreams(Camera("Lobby 1"));
             Assert.Equal("Optera Lobby  1", lowRes.GetDisplayName());
             Assert.Equal("Lobby 1", lowRes.GetStream(CUBEFACE.Mosaic).Name);
+            // Dropped again, it stays.
+            lowRes.SetStreams(Camera("Lobby 1"));
+            Assert.Equal("Lobby 1", lowRes.GetStream(CUBEFACE.Mosaic).Name);
         }
 
         [Fact]
