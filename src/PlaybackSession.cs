@@ -498,10 +498,9 @@ namespace SelsaLin
                 }
                 catch (Exception)
                 {
-                    // The source is closed and dropped so that the next pass re-creates it.
+                    // The source is released so that the next pass re-creates it.
                     scfg.error.Set(StreamError.ErrConnectionLostToServer, null);
-                    scfg.bitmapVideoSource?.Close();
-                    scfg.bitmapVideoSource = null;
+                    scfg.Release();
                     scfg.hasValidImage = false;
                     mdata = null;
                     continue; // keep trying to init until stream is fixed or dropped
