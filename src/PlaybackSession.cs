@@ -169,10 +169,10 @@ namespace SelsaLin
 
             _usrCtl.Header.ShowStatus();
 
-            _ = EnvironmentManager.Instance.UnRegisterReceiver(_objRef1);
-            _objRef1 = null;
-            _ = EnvironmentManager.Instance.UnRegisterReceiver(_objRef2);
-            _objRef2 = null;
+            _ = EnvironmentManager.Instance.UnRegisterReceiver(_timeChangedReceiver);
+            _timeChangedReceiver = null;
+            _ = EnvironmentManager.Instance.UnRegisterReceiver(_commandReceiver);
+            _commandReceiver = null;
 
             Thread t = _fetchThread;
             if (t != null)
@@ -184,8 +184,8 @@ namespace SelsaLin
             _cfg.Release();
         }
 
-        private object _objRef1;
-        private object _objRef2;
+        private object _timeChangedReceiver;
+        private object _commandReceiver;
 
         private void Setup()
         {
@@ -201,8 +201,8 @@ namespace SelsaLin
 
             _fetchThread = new Thread(BitmapFetchThread) { Name = "bitmapFetch" + _idCounter };
 
-            _objRef1 = EnvironmentManager.Instance.RegisterReceiver(PlaybackTimeChangedHandler, new PlaybackControllerFilter(MessageId.SmartClient.PlaybackCurrentTimeIndication, _usrCtl.WindowInformation));
-            _objRef2 = EnvironmentManager.Instance.RegisterReceiver(PlaybackCommandHandler, new PlaybackControllerFilter(MessageId.SmartClient.PlaybackIndication, _usrCtl.WindowInformation));
+            _timeChangedReceiver = EnvironmentManager.Instance.RegisterReceiver(PlaybackTimeChangedHandler, new PlaybackControllerFilter(MessageId.SmartClient.PlaybackCurrentTimeIndication, _usrCtl.WindowInformation));
+            _commandReceiver = EnvironmentManager.Instance.RegisterReceiver(PlaybackCommandHandler, new PlaybackControllerFilter(MessageId.SmartClient.PlaybackIndication, _usrCtl.WindowInformation));
 
             // A pending redisplay means a frame is shown within the first dozen passes, even if no
             // timeline message arrives.
