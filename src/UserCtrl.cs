@@ -393,11 +393,11 @@ namespace SelsaLin
                 var cam = ViewItemManager.GetCamera();
                 if (cam != null)
                 {
-                    var rootCam = cam.GetCameraInfo().camType;
-                    if (CameraType.CAMTYPE__ILLEGAL != rootCam && CameraType.CAMTYPE__NONE__ != rootCam)
+                    var camType = cam.GetCameraInfo().camType;
+                    if (CameraType.CAMTYPE__ILLEGAL != camType && CameraType.CAMTYPE__NONE__ != camType)
                     {
-                        var cameras = GetDraggedCamera(e);
-                        if (cameras != null)
+                        var draggedCamera = GetDraggedCamera(e);
+                        if (draggedCamera != null)
                         {
                             drop = DragDropEffects.Copy;
                         }
@@ -415,11 +415,11 @@ namespace SelsaLin
         /// </summary>
         private void UserCtrl_DragDrop(object sender, DragEventArgs e)
         {
-            var cams = GetDraggedCamera(e);
-            if (cams != null)
+            var draggedCamera = GetDraggedCamera(e);
+            if (draggedCamera != null)
             {
                 var cam = ViewItemManager.GetCamera();
-                cam.SetStreams(cams);
+                cam.SetStreams(draggedCamera);
                 ViewItemManager.SaveCameraArrangement();
                 ShowCameraType(cam);
             }
