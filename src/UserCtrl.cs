@@ -34,7 +34,7 @@ namespace SelsaLin
         public ViewItemMgr ViewItemManager { get { return _viewItemManager; } }
         public HeaderPanel Header { get { return _hdr; } }
 
-        public const BitmapFormat ColorSpaceToUse = (BitmapFormat)5;
+        public const BitmapFormat ColorSpaceToUse = BitmapFormat.YUV420;
         private enum TrackingEvent
         {
             TRACK,
@@ -960,7 +960,7 @@ namespace SelsaLin
                             cam.GetCameraNameRoot() + " confuration error: " +
                             bestStreamNotFoundCount + " camera" + 
                             (1 == bestStreamNotFoundCount ? "" : "s") + " could not be found.",
-                            (SmartClientMessageDataPriority)1, (SmartClientMessageDataType)1);
+                            SmartClientMessageDataPriority.Medium, SmartClientMessageDataType.Warning);
                         _lastMisconfigureMsgToUserIsValid = true;
                     }
                 }
