@@ -351,7 +351,7 @@ namespace SelsaLin
 
             case Command.PlayFwd:
             case Command.NextFrame:
-                mdata = scfg.bitmapVideoSource.GetNext() as BitmapData;
+                mdata = scfg.bitmapVideoSource.GetNext();
                 break;
 
             case Command.PlayRev:
@@ -364,13 +364,13 @@ namespace SelsaLin
             case Command.PlayRevContinue:
                 // Sync and continued play fetch by timeline time. Any null result then falls back
                 // to the nearest frame.
-                mdata = scfg.bitmapVideoSource.Get(requestedTime) as BitmapData;
+                mdata = scfg.bitmapVideoSource.Get(requestedTime);
                 break;
             }
 
             if (mdata == null)
             {
-                mdata = scfg.bitmapVideoSource.GetNearest(requestedTime) as BitmapData;
+                mdata = scfg.bitmapVideoSource.GetNearest(requestedTime);
             }
 
             // A frame more than 250 ms away is still returned but flagged, so it is not taken as
@@ -402,7 +402,7 @@ namespace SelsaLin
                 return null;
             }
 
-            mdata = scfg.bitmapVideoSource.GetNearest(requestedTime) as BitmapData; // nearest...
+            mdata = scfg.bitmapVideoSource.GetNearest(requestedTime); // nearest...
 
             if ((mdata == null) || !BFT_TimeIsCloseEnough(mdata.DateTime, requestedTime))
             {

@@ -506,8 +506,7 @@ namespace SelsaLin
             _graphImmersive = new GraphicPack(_immPnl.GetDynamicControl(), _graphOverall.GetContext());
 
             // Create the imextk context
-            var result = Result.OK;
-            result = Context.gl_create_context(out _imextk, StreamOptimizedType.OPTIMIZE_SPEED,
+            var result = Context.gl_create_context(out _imextk, StreamOptimizedType.OPTIMIZE_SPEED,
                 StreamImageFormat.DUAL_UINT16);
             if (result != Result.OK)
             {

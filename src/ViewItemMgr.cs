@@ -161,8 +161,7 @@ public class ViewItemMgr : ViewItemManager
       // restored faces.
       SetTimelineStream(false);
 
-      string camGuid;
-      camGuid = GetProperty( GetGuidPropKey() );
+      string camGuid = GetProperty( GetGuidPropKey() );
       // The key is written only when absent, so the stored ID stays stable across loads. Its value
       // is the key text followed by a new GUID.
       if (camGuid == null)
