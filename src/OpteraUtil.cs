@@ -47,10 +47,10 @@ namespace SelsaLin
                 {
                     // Only items that are not a non-folder of the sought kind are descended into.
                     // Children of a same-kind item whose name differs are never searched.
-                    List<Item> itemChildrenLis = item.GetChildren();
-                    if (null != itemChildrenLis)
+                    List<Item> itemChildrenList = item.GetChildren();
+                    if (null != itemChildrenList)
                     {
-                        Item foundItem = FindNamedItem(findName, kind, itemChildrenLis);
+                        Item foundItem = FindNamedItem(findName, kind, itemChildrenList);
                         if (null != foundItem)
                         {
                             return foundItem;
@@ -83,10 +83,10 @@ namespace SelsaLin
                 }
                 else if (item.HasChildren != HasChildren.No)
                 {
-                    List<Item> itemChildrenLis = item.GetChildren();
-                    if (null != itemChildrenLis)
+                    List<Item> itemChildrenList = item.GetChildren();
+                    if (null != itemChildrenList)
                     {
-                        Item foundItem = FindItemByGuid(findGuid, kind, itemChildrenLis);
+                        Item foundItem = FindItemByGuid(findGuid, kind, itemChildrenList);
                         if (null != foundItem)
                         {
                             return foundItem;

@@ -153,8 +153,8 @@ public class ViewItemMgr : ViewItemManager
          _camera.SetCameraNameRoot(camNameRoot, false);
       foreach (CUBEFACE face in _camera.GetCameraInfo().faces)
          {
-         VideoOS.Platform.Item Stream = GetStreamProperty(face);
-         _camera.SetStream(Stream, face);
+         VideoOS.Platform.Item stream = GetStreamProperty(face);
+         _camera.SetStream(stream, face);
          }
 
       // Picks the first face in stream order that has a stream, so the timeline follows the
@@ -174,15 +174,15 @@ public class ViewItemMgr : ViewItemManager
    /// A null stream leaves both the timeline face and the stored property unchanged. The property
    /// is saved before the selection message and change notification go out.
    /// </summary>
-   private void SetTimelineStreamProperty(VideoOS.Platform.Item Stream, CUBEFACE face)
+   private void SetTimelineStreamProperty(VideoOS.Platform.Item stream, CUBEFACE face)
       {
-      if (Stream == null)
+      if (stream == null)
          return;
 
       _timelineFace = face;
-      SetProperty(VideoOS.Platform.ClientControl.EmbeddedCameraFQIDProperty, Stream.FQID.ToXmlNode().OuterXml);
+      SetProperty(VideoOS.Platform.ClientControl.EmbeddedCameraFQIDProperty, stream.FQID.ToXmlNode().OuterXml);
       SaveProperties();
-      EnvironmentManager.Instance.SendMessage(new VideoOS.Platform.Messaging.Message(MessageId.SmartClient.SelectedCameraChangedIndication, Stream.FQID));
+      EnvironmentManager.Instance.SendMessage(new VideoOS.Platform.Messaging.Message(MessageId.SmartClient.SelectedCameraChangedIndication, stream.FQID));
       NotifyConfigChanged();
       }
 
@@ -190,10 +190,10 @@ public class ViewItemMgr : ViewItemManager
    /// Null fails the type test, so an empty face is stored as an empty value, which reads back as
    /// no stream. The key is the prefix plus the face name, e.g. "OpteraStream_" followed by that name.
    /// </summary>
-   public void SetStreamProperty(CUBEFACE face, VideoOS.Platform.Item Stream)
+   public void SetStreamProperty(CUBEFACE face, VideoOS.Platform.Item stream)
       {
       string key = PropertyOpteraStreamFqid + face.ToString();
-      string val = Stream is VideoOS.Platform.Item ? Stream.FQID.ToXmlNode().OuterXml : "";
+      string val = stream is VideoOS.Platform.Item ? stream.FQID.ToXmlNode().OuterXml : "";
       SetProperty(key, val);
       }
 
