@@ -149,7 +149,7 @@ namespace SelsaLin.Tests
                 // no further frame comes.
                 var streams = ((LiveSessionConfig)Ui.Field(Ui.Field(tile.Ctrl, "_liveSession"), "_cfg")).Streams;
                 Ui.Run(() => { Thread.Sleep(600); streams.FindAll(s => s.bitmapLiveSource != null).ForEach(s => s.bitmapLiveSource.LiveModeStart = false); });
-                Assert.True(Ui.WaitFor(() => streams.TrueForAll(s => ((Locked<EventArgs>)Ui.Field(s, "_evtArgs")).Get() == null)));
+                Assert.True(Ui.WaitFor(() => streams.TrueForAll(s => !s.HasContent())));
             }
         }
 
